@@ -81,7 +81,7 @@ public sealed class Outing
         // A start mark must match the variant's first point and a finish mark its last one;
         // anything else counts as moved.
         var end = mark.End == JunctionEnd.Start ? 0 : variant.Count - 1;
-        return new Junction(mark, variant.Count > 0 && On(variant[end], mark) ? JunctionState.Attached : JunctionState.VariantMoved, spot);
+        return new Junction(mark, variant.Count > 0 && On(variant[end], mark) ? JunctionState.Attached : JunctionState.VariantEndMoved, spot);
     }
 
     private static bool On(TrackPoint point, JunctionMark mark) =>

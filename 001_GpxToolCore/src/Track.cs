@@ -199,7 +199,7 @@ public sealed class Track
     /// </summary>
     public Track SplitAt(int index)
     {
-        if (index <= 0 || index >= _points.Count)
+        if (index <= 0 || index >= _points.Count - 1)
         {
             throw new ArgumentOutOfRangeException(
                 nameof(index),

@@ -8,7 +8,7 @@ public sealed record Waypoint(
     string? Name = null,
     string? Note = null,
     string? Symbol = null,
-    long SourceToken = None
+    long SourceToken = Waypoint.None
 )
 {
     public const long None = 0;

@@ -290,6 +290,8 @@ public static class Fit
     /// </summary>
     private readonly ref struct Fields(ReadOnlySpan<byte> data, Definition kind)
     {
+        private readonly ReadOnlySpan<byte> data = data;
+
         public Definition Kind { get; } = kind;
 
         private ReadOnlySpan<byte> Raw(byte number, int size)

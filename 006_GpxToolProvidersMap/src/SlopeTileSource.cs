@@ -49,7 +49,7 @@ public sealed class SlopeTileSource : ILocalTileSource
     /// </summary>
     public ITileSchema Schema { get; } = new GlobalSphericalMercator();
     public string Name => LayerId;
-    public Attribution? Attribution { get; }
+    public Attribution Attribution { get; }
 
     /// <summary>
     /// Rendered on a worker thread.
