@@ -174,9 +174,10 @@ public sealed class KeyBindings
                     bool known = Enum.GetNames<EditModifier>().Contains(value,
                         StringComparer.OrdinalIgnoreCase);
                     // The value must be one of the enum names, compared without case; a number or
-                    // an unknown word leaves the modifier at Ctrl and returns false, so the line
-                    // counts as not understood and is written back as ctrl.
-                    return modifierWritten = known && Enum.TryParse(value, true, out modifier);
+                    // an unknown word leaves the modifier at Ctrl and modifierWritten false, so the
+                    // line counts as not understood and is written back as ctrl.
+                    modifierWritten = known && Enum.TryParse(value, true, out modifier);
+                    return true;
                 }
 
                 string id = section + '.' + key;
