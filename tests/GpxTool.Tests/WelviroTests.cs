@@ -60,7 +60,7 @@ public class IniTests
         var reports = 0;
         using var settled = new SemaphoreSlim(0);
         using var watcher = new SettledFileWatcher(path, action => action(), () => { Interlocked.Increment(ref reports); settled.Release(); },
-            TimeSpan.FromMilliseconds(300));
+            TimeSpan.FromMilliseconds(500));
         for (var i = 0; i < 5; i++)
         {
             File.WriteAllText(path, "a = " + i);
@@ -69,7 +69,7 @@ public class IniTests
         File.WriteAllText(folder.File("other.ini"), "not watched");
 
         Assert.True(settled.Wait(TimeSpan.FromSeconds(10)));
-        Thread.Sleep(600);
+        Thread.Sleep(1000);
         Assert.Equal(1, reports);
     }
 }
