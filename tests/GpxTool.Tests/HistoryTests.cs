@@ -95,9 +95,9 @@ public class TrackHistoryTests
         Assert.Empty(history.RecordArrivals());
 
         File.Move(folder.File("a.gpx"), folder.File("rides/a.gpx"));
-        var moved = Assert.Single(history.RecordArrivals());
-        Assert.Equal("Moved a to a", moved.Description.Replace("[moved] ", ""));
-        Assert.True(history.Versions(folder.File("rides/a.gpx"))[0].Moved);
+        Assert.Single(history.RecordArrivals());
+        var moved = history.Versions(folder.File("rides/a.gpx"))[0];
+        Assert.Equal(("Moved a to a", true), (moved.Description, moved.Moved));
 
         File.Move(folder.File("rides/b.fit"), folder.File("rides/c.fit"));
         var renamed = history.RecordRename(folder.File("rides/b.fit"), folder.File("rides/c.fit"))!;

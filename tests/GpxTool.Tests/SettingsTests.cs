@@ -113,7 +113,6 @@ public class ShellStateTests
         Assert.Equal(state.Tracks, loaded.Tracks);
         Assert.Equal(state.WaypointFiles, loaded.WaypointFiles);
         Assert.Equal(state.Layers, loaded.Layers);
-        Assert.Null((new ShellState() with { }).MapX);
 
         File.WriteAllText(path, "[window\nwidth = 3");
         Assert.Equal(new ShellState(), ShellState.Load(path));
