@@ -77,12 +77,20 @@ public sealed class GpxTrackMapper
     {
         XNamespace ns = mapped.Segment.Name.Namespace;
         var points = new List<XElement>(mapped.Track.Count);
+        var written = new HashSet<XElement>();
 
         foreach (TrackPoint point in mapped.Track.Points)
         {
             XElement trkpt = point.HasSource && _sources.TryGetValue(point.SourceToken, out XElement? original)
                 ? original
                 : new(ns == XNamespace.None ? Gpx11 + "trkpt" : ns + "trkpt");
+
+            // A copied point names its original's element; when that is already written here or
+            // held by another segment, the point gets its own copy and leaves the original be.
+            if (!written.Add(trkpt) || trkpt.Parent is { } holder && holder != mapped.Segment)
+            {
+                trkpt = new XElement(trkpt);
+            }
 
             trkpt.SetNumberAttribute("lat", point.Latitude);
             trkpt.SetNumberAttribute("lon", point.Longitude);
@@ -100,9 +108,18 @@ public sealed class GpxTrackMapper
             trkpt.Remove();
         }
 
+        // The points go back before the segment's own extensions, where GPX places them.
+        XElement? extensions = mapped.Segment.Child("extensions");
         foreach (XElement trkpt in points)
         {
-            mapped.Segment.Add(trkpt);
+            if (extensions != null)
+            {
+                extensions.AddBeforeSelf(trkpt);
+            }
+            else
+            {
+                mapped.Segment.Add(trkpt);
+            }
         }
 
         if (mapped.Track.Points.Any(p => p.Routed))

@@ -28,7 +28,8 @@ public class MapperTests
     public void A_saved_file_read_and_written_back_unchanged_keeps_its_bytes()
     {
         using var folder = new TempFolder();
-        GpxDocument.Load(folder.Write("raw.gpx", GpxDocumentTests.Ride)).Save(folder.File("ride.gpx"));
+        var raw = GpxDocumentTests.Ride.Replace("</trkseg>", "<extensions><lap>1</lap></extensions></trkseg>");
+        GpxDocument.Load(folder.Write("raw.gpx", raw)).Save(folder.File("ride.gpx"));
         var before = File.ReadAllBytes(folder.File("ride.gpx"));
 
         var document = GpxDocument.Load(folder.File("ride.gpx"));
@@ -57,6 +58,14 @@ public class MapperTests
         Assert.Equal("kept", points[3].Descendants().Last().Value);
         Assert.Same(points[0], tracks.SourceOf(mapped.Track[0]));
         Assert.Null(tracks.SourceOf(mapped.Track[1]));
+
+        mapped.Track.Paste(4, mapped.Track.Copy(Selection.Between(2, 3)));
+        mapped.Track.Move(5, 47.575, 10.72);
+        tracks.Write(mapped);
+        points = document.Xml.Descendants(Gpx.Ns + "trkpt").ToList();
+        Assert.Equal(("47.02", "10"), ((string)points[3].Attribute("lat")!, (string)points[3].Attribute("lon")!));
+        Assert.Equal(("47.575", "kept"), ((string)points[5].Attribute("lat")!, points[5].Descendants().Last().Value));
+        Assert.Equal("extensions", document.Xml.Descendants(Gpx.Ns + "trkseg").Single().Elements().Last().Name.LocalName);
     }
 
     [Fact]
