@@ -261,6 +261,7 @@ public sealed class TrackHistory : IDisposable
     {
         lock (_gate)
         {
+            if (!IsOpen) return [];
             return Arrivals();
         }
     }
@@ -443,7 +444,7 @@ public sealed class TrackHistory : IDisposable
             try
             {
                 var commit = _repo.Commit(marked, signature, signature, new() { AllowEmptyCommit = false });
-                return new(commit.Sha, when, description, named, false, false);
+                return Describe(commit);
             }
             catch (EmptyCommitException)
             {

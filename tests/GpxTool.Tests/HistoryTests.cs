@@ -95,14 +95,14 @@ public class TrackHistoryTests
         Assert.Empty(history.RecordArrivals());
 
         File.Move(folder.File("a.gpx"), folder.File("rides/a.gpx"));
-        Assert.Single(history.RecordArrivals());
-        var moved = history.Versions(folder.File("rides/a.gpx"))[0];
+        var moved = Assert.Single(history.RecordArrivals());
         Assert.Equal(("Moved a to a", true), (moved.Description, moved.Moved));
+        Assert.Equal(moved, history.Versions(folder.File("rides/a.gpx"))[0]);
 
         File.Move(folder.File("rides/b.fit"), folder.File("rides/c.fit"));
         var renamed = history.RecordRename(folder.File("rides/b.fit"), folder.File("rides/c.fit"))!;
-        Assert.NotNull(renamed);
-        Assert.Equal("Renamed b to c", history.Versions(folder.File("rides/c.fit"))[0].Description);
+        Assert.Equal(("Renamed b to c", true), (renamed.Description, renamed.Moved));
+        Assert.Equal(renamed, history.Versions(folder.File("rides/c.fit"))[0]);
     }
 
     [Fact]
@@ -167,5 +167,7 @@ public class TrackHistoryTests
         Assert.Empty(history.Unsaved());
         Assert.Null(history.Read(track, version.Id));
         Assert.Equal((0, 0), history.Changes(track, version.Id, version.Id));
+        folder.Write("late.gpx", "y");
+        Assert.Empty(history.RecordArrivals());
     }
 }
