@@ -62,7 +62,18 @@ public sealed class BRouter
             $"&profile={Uri.EscapeDataString(_profile)}" +
             "&alternativeidx=0&format=geojson";
 
-        using var response = await _http.GetAsync(query, cancel);
+        HttpResponseMessage reply;
+        try
+        {
+            reply = await _http.GetAsync(query, cancel);
+        }
+        catch (HttpRequestException ex)
+        {
+            // The server could not be reached at all.
+            throw new RoutingException(ex, "Reason.RouterUnreachable", _server);
+        }
+
+        using var response = reply;
 
         // The body is read before the status is checked, because an error reply may carry the
         // router's own message.

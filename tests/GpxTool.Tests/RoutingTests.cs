@@ -58,6 +58,9 @@ public class BRouterTests
             Assert.Equal(Reasons.RouterUnreachable, Refused(garbled).Key);
         using (var html = new Listener((_, _) => Text(200, "<html/>")))
             Assert.NotNull(Refused(html).InnerException);
+        var gone = new Listener((_, _) => Text(200, ""));
+        gone.Dispose();
+        Assert.Equal(Reasons.RouterUnreachable, Refused(gone).Key);
 
         Assert.Throws<ArgumentException>(() => new BRouter(new HttpClient(), "http://127.0.0.1:1/", "mtb")
             .Route([(1, 1)], CancellationToken.None).GetAwaiter().GetResult());
