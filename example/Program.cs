@@ -33,8 +33,8 @@ try
     Console.WriteLine($"{waypoints.Count} waypoints");
     return 0;
 }
-catch (Refusal refusal)
+catch (Exception e) when (e is Refusal or IOException)
 {
-    Console.Error.WriteLine(refusal.Message);
+    Console.Error.WriteLine(e.Message);
     return 1;
 }

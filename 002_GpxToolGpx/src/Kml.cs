@@ -24,7 +24,17 @@ public static class Kml
     /// <summary>Reads the <c>doc.kml</c> of a <c>.kmz</c>, else its first <c>.kml</c>.</summary>
     public static XDocument LoadZipped(string path)
     {
-        using var zip = ZipFile.OpenRead(path);
+        ZipArchive opened;
+        try
+        {
+            opened = ZipFile.OpenRead(path);
+        }
+        catch (InvalidDataException e)
+        {
+            throw new Refusal(e, Reasons.NotKml, Path.GetFileName(path));
+        }
+
+        using var zip = opened;
         var entry = zip.Entries.FirstOrDefault(e => e.FullName.Equals("doc.kml", StringComparison.OrdinalIgnoreCase))
             ?? zip.Entries.FirstOrDefault(e => e.FullName.EndsWith(".kml", StringComparison.OrdinalIgnoreCase))
             ?? throw new Refusal(Reasons.KmzWithoutKml, Path.GetFileName(path));

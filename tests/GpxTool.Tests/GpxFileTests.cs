@@ -250,6 +250,7 @@ public class KmlTests
         Refusal Refused(string text) => Assert.Throws<Refusal>(() => Kml.Load(folder.Write("x.kml", text)));
         Assert.Equal(Reasons.NotKml, Refused("<gpx/>").Key);
         Assert.Equal(Reasons.NotKml, Refused("this is not xml").Key);
+        Assert.Equal(Reasons.NotKml, Assert.Throws<Refusal>(() => Kml.LoadZipped(folder.Write("x.kmz", "not a zip"))).Key);
         var tuple = Refused("<kml><Placemark><Point><coordinates>10</coordinates></Point></Placemark></kml>");
         Assert.Equal((Reasons.NotACoordinate, "10"), (tuple.Key, tuple.Arguments[0]));
         var number = Refused("<kml><Placemark><LineString><coordinates>10,4x7</coordinates></LineString></Placemark></kml>");
