@@ -55,11 +55,12 @@ public static class MapSources
         Layer(Open(path), path, name);
 
     /// <summary>
-    /// The memory cache keeps between 800 and 1600 tiles, and only the level chosen for the view is
-    /// drawn.
+    /// The memory cache keeps between 800 and 1600 tiles, and the level chosen for the view is
+    /// fetched and is the only one drawn.
     /// </summary>
     static TileLayer Layer(MbTilesTileSource source, string path, string? name) =>
-        new(source, 800, 1600, renderFetchStrategy: new SingleLevelRenderFetchStrategy())
+        new(source, 800, 1600, dataFetchStrategy: new SingleLevelRenderFetchStrategy(),
+            renderFetchStrategy: new SingleLevelRenderFetchStrategy())
         {
             Name = name ?? Path.GetFileNameWithoutExtension(path)
         };

@@ -3,6 +3,7 @@ using BruTile.Cache;
 using Mapsui;
 using Mapsui.Layers;
 using Mapsui.Tiling.Extensions;
+using Mapsui.Tiling.Fetcher;
 using Mapsui.Tiling.Rendering;
 
 namespace GpxTool.Providers.Map;
@@ -12,8 +13,22 @@ namespace GpxTool.Providers.Map;
 /// view because it is in focus, the one below it stays fetched, and its tiles fill whatever the
 /// fetch has not reached yet, which washes the map out.
 /// </summary>
-public sealed class SingleLevelRenderFetchStrategy : IRenderFetchStrategy
+public sealed class SingleLevelRenderFetchStrategy : IRenderFetchStrategy, IDataFetchStrategy
 {
+    private readonly DataFetchStrategy _fetch = new();
+
+    /// <summary>
+    /// The fetch is handed the level nearest the view, and the level drawn is that one or the next
+    /// finer, so the next finer level is fetched, with the coarser ones under it.
+    /// </summary>
+    public IList<TileInfo> Get(ITileSchema schema, Extent extent, int level)
+    {
+        double nearest = schema.Resolutions[level].UnitsPerPixel;
+        var finer = schema.Resolutions.Where(r => r.Value.UnitsPerPixel < nearest)
+            .OrderByDescending(r => r.Value.UnitsPerPixel).Select(r => r.Key).DefaultIfEmpty(level).First();
+        return _fetch.Get(schema, extent, finer);
+    }
+
     /// <summary>
     /// Only tiles already in the memory cache at the chosen level are returned; nothing from
     /// another level fills the gaps.

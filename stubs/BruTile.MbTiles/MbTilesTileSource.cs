@@ -21,6 +21,9 @@ public sealed class MbTilesTileSource : ILocalTileSource
         MbTilesType type = MbTilesType.None, bool determineZoomLevelsFromTilesTable = false,
         bool determineTileRangeFromTilesTable = false)
     {
+        // An archive that is not there is not made.
+        if (!File.Exists(connectionString.DatabasePath))
+            throw new FileNotFoundException("There is no MBTiles archive here.", connectionString.DatabasePath);
         _connection = connectionString;
         using var db = new SQLiteConnection(_connection);
         Name = Metadata(db, "name") ?? "";

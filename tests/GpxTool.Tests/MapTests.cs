@@ -46,6 +46,28 @@ public class MapSourcesTests
         Assert.Equal(("Alps", "the surveyors", YAxis.TMS), (source.Name, source.Attribution.Text, source.Schema.YAxis));
         Assert.Equal([2], source.GetTileAsync(new TileInfo { Index = new TileIndex(2163, 2642, 12) }).Result);
         Assert.Null(source.GetTileAsync(new TileInfo { Index = new TileIndex(0, 0, 12) }).Result);
+
+        Assert.Throws<FileNotFoundException>(() => MapSources.Levels(folder.File("missing.mbtiles")));
+        Assert.False(File.Exists(folder.File("missing.mbtiles")));
+    }
+
+    [Fact]
+    public void A_layer_fetches_the_level_it_draws()
+    {
+        using var folder = new TempFolder();
+        var layer = MapSources.Layer(Archive(folder, bounds: null));
+        var schema = layer.TileSource.Schema;
+        var resolution = schema.Resolutions[10].UnitsPerPixel * 0.85;
+        Assert.Equal(12, SingleLevelRenderFetchStrategy.SelectLevel(schema, resolution));
+
+        // The two tiles of level 12, rows counted from the south.
+        const double half = 20037508.342789244, size = 2 * half / 4096;
+        var view = new MRect(-half + 2162 * size + 1, -half + 2642 * size + 1, -half + 2164 * size - 1, -half + 2643 * size - 1);
+        layer.ViewportChanged(new FetchInfo(new MSection(view, resolution), null, ChangeType.Discrete));
+        for (var jobs = layer.GetFetchJobs(0, 100); jobs.Length > 0; jobs = layer.GetFetchJobs(0, 100))
+            Task.WaitAll(jobs.Select(job => job.FetchFunc()));
+        var tiles = layer.GetFeatures(view, resolution).Cast<RasterFeature>().Select(f => f.Raster!.Data.Single());
+        Assert.Equal([(byte)1, (byte)2], tiles.Order());
     }
 
     [Fact]
