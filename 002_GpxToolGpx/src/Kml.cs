@@ -104,7 +104,7 @@ public static class Kml
     }
 
     private static string Number(string value) =>
-        double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out var number)
+        value.Number() is { } number
             ? number.ToString(CultureInfo.InvariantCulture)
             : throw new Refusal(Reasons.NotANumber, value);
 
