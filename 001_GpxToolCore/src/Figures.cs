@@ -114,28 +114,29 @@ public static class Figures
 
                 double delta = elevation - reference.Value;
 
-                // Math.Sign of a zero delta is 0, which never matches a nonzero extreme, so a flat
-                // reading resets the reference through the else branch.
+                // Math.Sign of a zero delta is 0, which never matches a nonzero extreme, so a
+                // reading back at the reference turns the direction through the else branch.
                 if (Math.Sign(delta) == Math.Sign(extreme) || extreme == 0)
                 {
-                    // Still going the same way, so the extreme extends.
-                    extreme = delta;
-
-                    if (Math.Abs(extreme) >= climbThresholdMetres)
-                    {
-                        // Once past the threshold the whole change from the reference counts, not
-                        // just the excess. Example with a 10 m threshold: 100, 104, 111 adds 11 m
-                        // of ascent and makes 111 the new reference.
-                        if (extreme > 0) ascent += extreme;
-                        else descent += -extreme;
-
-                        reference = elevation;
-                        extreme = 0;
-                    }
+                    // Still going the same way, so the extreme extends when this reading passes it.
+                    if (Math.Abs(delta) > Math.Abs(extreme)) extreme = delta;
                 }
                 else
                 {
-                    // Direction reversed: a new turning point starts here.
+                    // Direction reversed: the extreme reached is the new turning point, and this
+                    // reading is measured from it.
+                    reference += extreme;
+                    extreme = elevation - reference.Value;
+                }
+
+                if (Math.Abs(extreme) >= climbThresholdMetres)
+                {
+                    // Once past the threshold the whole change from the reference counts, not
+                    // just the excess. Example with a 10 m threshold: 100, 104, 111 adds 11 m
+                    // of ascent and makes 111 the new reference.
+                    if (extreme > 0) ascent += extreme;
+                    else descent += -extreme;
+
                     reference = elevation;
                     extreme = 0;
                 }

@@ -264,10 +264,10 @@ public sealed class Track
     }
 
     /// <summary>
-    /// A duplicate of this track sharing nothing with it but the points themselves, which are
-    /// immutable.
+    /// A duplicate of this track sharing nothing with it but the points themselves and its
+    /// variant mark, which are immutable.
     /// </summary>
-    public Track Clone() => new(Name, _points);
+    public Track Clone() => new(Name, _points) { Variant = Variant };
 
     /// <summary>
     /// Replaces every point in the track with new ones, then settles the track's ends.

@@ -193,6 +193,9 @@ public class FiguresTests
         Assert.Equal(120, figures.MaxElevation);
         Assert.Equal(20.0, figures.NetElevation);
         Assert.Equal(5 * 111.2, figures.Distance, 0);
+        // A rise short of the threshold, then a fall past it, is measured from the peak.
+        var turned = Figures.Of(Heights(100, 105, 103, 80), 10);
+        Assert.Equal((0.0, 25.0), (turned.Ascent, turned.Descent));
         Assert.Equal(20 / figures.Distance, figures.AverageSlope!.Value, 6);
         Assert.Equal(TrackFigures.Empty, Figures.Of(new Track()));
     }
