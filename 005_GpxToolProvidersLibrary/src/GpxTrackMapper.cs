@@ -440,8 +440,8 @@ public sealed class GpxWaypointMapper
         }
 
         // Detaching first means the reused source elements, not copies, go back in, and ToList
-        // keeps removal off the live sequence.
-        foreach (XElement wpt in root.Elements().Where(e => e.Name.LocalName == "wpt").ToList())
+        // keeps removal off the live sequence. Every wpt goes, as Read takes every one.
+        foreach (XElement wpt in root.Descendants().Where(e => e.Name.LocalName == "wpt").ToList())
         {
             wpt.Remove();
         }

@@ -25,6 +25,11 @@ public sealed class LibraryStore : IDisposable
     /// never a mix.
     /// </summary>
     private readonly System.Threading.Lock _gate = new();
+    /// <summary>
+    /// Held through a whole rescan, so that a second one waits for the first and cannot be
+    /// overtaken by it.
+    /// </summary>
+    private readonly System.Threading.Lock _scanning = new();
     private readonly FileSystemWatcher? _watcher;
     private readonly FileSystemWatcher? _folderWatcher;
     private readonly Timer _settle;
@@ -54,7 +59,8 @@ public sealed class LibraryStore : IDisposable
             result.Deleted += OnChanged;
             result.Changed += OnChanged;
             result.Renamed += OnChanged;
-            result.Error += (_, e) => Console.WriteLine("[library] watcher stopped: " + e.GetException().Message);
+            // Events lost with the error are made up for by a rescan.
+            result.Error += (_, e) => { Console.WriteLine("[library] watcher stopped: " + e.GetException().Message); _settle.Stop(); _settle.Start(); };
             return result;
         }
 
@@ -157,7 +163,8 @@ public sealed class LibraryStore : IDisposable
 
     public void Rescan()
     {
-        // The disk is read outside the lock; readers keep the old snapshot during the whole scan.
+        using var scanning = _scanning.EnterScope();
+        // The disk is read outside _gate; readers keep the old snapshot during the whole scan.
         var files = Extensions
             .SelectMany(e => Directory.EnumerateFiles(Root, "*." + e, SearchOption.AllDirectories))
             .Where(Shown)
@@ -196,7 +203,7 @@ public sealed class LibraryStore : IDisposable
         var relative = Path.GetRelativePath(Root, path);
         // Map files are listed by size and date only, never opened.
         if (path.EndsWith(".mbtiles", StringComparison.OrdinalIgnoreCase))
-            return new LibraryFile(path, relative, info.Length, info.LastWriteTimeUtc,
+            return new LibraryFile(path, relative, info.Exists ? info.Length : 0, info.LastWriteTimeUtc,
                 LibraryFileKind.Map, [], 0, true, null);
         try
         {
@@ -216,8 +223,9 @@ public sealed class LibraryStore : IDisposable
         }
         catch (Exception ex)
         {
-            // Any failure to load or map gives an Unreadable entry instead of stopping the scan.
-            return new LibraryFile(path, relative, info.Length, info.LastWriteTimeUtc,
+            // Any failure to load or map gives an Unreadable entry instead of stopping the scan, a
+            // file gone since it was listed too.
+            return new LibraryFile(path, relative, info.Exists ? info.Length : 0, info.LastWriteTimeUtc,
                 LibraryFileKind.Unreadable, [], 0, false, Describe(path, ex));
         }
     }
