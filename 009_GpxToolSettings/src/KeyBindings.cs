@@ -64,7 +64,7 @@ public sealed class KeyBindings
 
     /// <summary>Only the ones with something bound - what the menus read.</summary>
     public System.Collections.Generic.IEnumerable<(string Section, string Command)> Bound =>
-        _bindings.Where(b => b.Value.Length > 0).Select(b => (b.Key, b.Value));
+        _bindings.Where(b => b.Value.Length > 0).Select(b => (b.Key[..b.Key.IndexOf('.')], b.Key[(b.Key.IndexOf('.') + 1)..]));
 
     /// <summary><c>%APPDATA%\UniGpx\keys.ini</c>.</summary>
     public static string DefaultPath => AppSettings.Folder("keys.ini");

@@ -139,7 +139,7 @@ public class KeyBindingsTests
         Assert.Equal("Ctrl+Z", keys["History.Undo"]);
         Assert.Equal("", keys["history.redo"]);
         Assert.Equal("", keys["no.such"]);
-        Assert.Equal([("history.undo", "Ctrl+Z")], keys.Bound);
+        Assert.Equal([("history", "undo")], keys.Bound);
         Assert.Equal(EditModifier.Shift, keys.Modifier);
         Assert.DoesNotContain("snap = S", File.ReadAllLines(path));
         Assert.Contains("history.undo", KeyBindings.CommandIds);
