@@ -424,8 +424,10 @@ public sealed class TrackHistory : IDisposable
         lock (_gate)
         {
             if (!IsOpen) return null;
-            // Paths differing only in case count as one, so "a.gpx" and "A.GPX" are staged once.
-            var paths = filePaths.Select(Relative).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+            // Where the repository ignores case, paths differing only in case count as one, so "a.gpx"
+            // and "A.GPX" are staged once; elsewhere they are two files.
+            var paths = filePaths.Select(Relative).Distinct(_repo.Config.Get<bool>("core.ignorecase")?.Value == true
+                ? StringComparer.OrdinalIgnoreCase : StringComparer.Ordinal).ToList();
             if (paths.Count == 0) return null;
 
             // Only the paths this version's OWN filing away touches. Everything

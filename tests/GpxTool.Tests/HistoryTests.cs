@@ -103,6 +103,10 @@ public class TrackHistoryTests
         var renamed = history.RecordRename(folder.File("rides/b.fit"), folder.File("rides/c.fit"))!;
         Assert.Equal(("Renamed b to c", true), (renamed.Description, renamed.Moved));
         Assert.Equal(renamed, history.Versions(folder.File("rides/c.fit"))[0]);
+
+        File.Move(folder.File("rides/c.fit"), folder.File("rides/C.fit"));
+        var recased = history.RecordRename(folder.File("rides/c.fit"), folder.File("rides/C.fit"))!;
+        Assert.Equal(recased, history.Versions(folder.File("rides/C.fit"))[0]);
     }
 
     [Fact]
