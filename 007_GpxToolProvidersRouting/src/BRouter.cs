@@ -108,8 +108,9 @@ public sealed class BRouter
                                    or IndexOutOfRangeException
                                    or InvalidOperationException)
         {
+            // The router answered, so what it said is passed along.
             throw new RoutingException(ex,
-                "Reason.RouterUnreachable", _server);
+                "Reason.RouterSaid", _server, body.Trim());
         }
     }
 }

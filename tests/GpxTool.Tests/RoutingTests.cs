@@ -55,7 +55,7 @@ public class BRouterTests
         }
 
         using (var garbled = new Listener((_, _) => Text(200, "{\"features\":[]}")))
-            Assert.Equal(Reasons.RouterUnreachable, Refused(garbled).Key);
+            Assert.Equal(Reasons.RouterSaid, Refused(garbled).Key);
         using (var html = new Listener((_, _) => Text(200, "<html/>")))
             Assert.NotNull(Refused(html).InnerException);
         var gone = new Listener((_, _) => Text(200, ""));
