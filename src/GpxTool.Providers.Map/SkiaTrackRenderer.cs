@@ -37,24 +37,24 @@ public sealed partial class SkiaTrackRenderer : ITrackRenderer, IDisposable
 
     /// <summary>
     /// Floor the fade factor never drops below: a stopped stretch in the finest tier is
-    /// <c>CandidateSpeed * FadeFloor</c> (+C37).
+    /// <c>CandidateSpeed * FadeFloor</c>.
     /// </summary>
     public const float FadeFloor = 0.5f;
 
     /// <summary>
-    /// the thinnest a stopped stretch draws, as a fraction of the track width (+C42).
+    /// the thinnest a stopped stretch draws, as a fraction of the track width.
     /// </summary>
     public const float FadeThinnest = 0.5f;
 
     /// <summary>
     /// What a stopped sub-segment is drawn THINNER by: the base width times up to
-    /// <c>1 - FadeThinnest</c>, a fade factor of 1 drawing a half-width stretch (+C42).
+    /// <c>1 - FadeThinnest</c>, a fade factor of 1 drawing a half-width stretch.
     /// </summary>
     public static float Thinned(float width, float fade) => width * (1f - Math.Clamp(fade, 0f, 1f) * FadeThinnest);
 
     /// <summary>
     /// Chevron positions along the drawn polyline, one every spacing px starting half a
-    /// spacing in (+C37). Each is positioned, laid along (nx, ny), and <c>start</c> names the
+    /// spacing in. Each is positioned, laid along (nx, ny), and <c>start</c> names the
     /// polyline segment it lies on, so a caller can colour and thicken it by that segment's
     /// own fade factor.
     /// </summary>
@@ -97,9 +97,9 @@ public sealed partial class SkiaTrackRenderer : ITrackRenderer, IDisposable
     }
 
     /// <summary>
-    /// Draws one track. Every layer carries exactly one track (+C18), so there is no
+    /// Draws one track. Every layer carries exactly one track, so there is no
     /// identity to hold between draws. <paramref name="fade" />, when present, runs
-    /// parallel to the ORIGINAL points (+C42) and tints each drawn span by that span's
+    /// parallel to the ORIGINAL points and tints each drawn span by that span's
     /// fade factor (0 full, 1 faintest); absent, the line draws at the curated colour.
     /// </summary>
     public void Draw(SKCanvas canvas, Projection project, IReadOnlyList<MPoint> points, TrackStyle style, IReadOnlyList<float>? fade = null)
@@ -118,7 +118,7 @@ public sealed partial class SkiaTrackRenderer : ITrackRenderer, IDisposable
         _paint.StrokeWidth = style.Width;
         _paint.IsAntialias = style.Antialias;
         // the kept original indexes travel with the geometry, so each drawn vertex reads
-        // the fade of the original point it stands for (+C42)
+        // the fade of the original point it stands for
         Build(_path, project, points, style.MinPixelStep, _kept);
         // Read after Build so the chevrons and dots follow the decimated polyline, not the raw
         // points.
@@ -133,7 +133,7 @@ public sealed partial class SkiaTrackRenderer : ITrackRenderer, IDisposable
         else if (style.Width > 0f)
         {
             // per drawn segment, at the mean fade of its two ends, so a stopped stretch
-            // greys and thins while the rest keeps the curated colour (+C42)
+            // greys and thins while the rest keeps the curated colour
             _paint.PathEffect = style.Dashed ? _dash : null;
             for (var span = 0; span + 1 < line.Length; span++)
             {
@@ -148,9 +148,9 @@ public sealed partial class SkiaTrackRenderer : ITrackRenderer, IDisposable
             }
         }
 
-        // chevrons point along the drawn polyline (+B16); with faded spans each is
+        // chevrons point along the drawn polyline; with faded spans each is
         // colour-tinted AND shrunk by its OWN segment's fade factor, so a stopped stretch
-        // wears smaller, greyer chevrons (+C42)
+        // wears smaller, greyer chevrons
         if (style.ArrowSpacing > 0f && style.Width > 0f)
         {
             _arrow.Color = style.Colour;

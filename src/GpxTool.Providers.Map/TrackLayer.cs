@@ -9,7 +9,7 @@ namespace GpxTool.Providers.Map;
 /// <summary>
 /// A GPS track as a Mapsui layer. It has no features, so Mapsui's generic feature draw
 /// skips it; the one polyline is painted by a custom renderer, which stays uncacheable
-/// and runs every frame, for when navigation lands (+C18).
+/// and runs every frame, for when navigation lands.
 /// </summary>
 public sealed class TrackLayer : BaseLayer
 {
@@ -54,7 +54,7 @@ public sealed class TrackLayer : BaseLayer
     public TrackStyle Appearance { get; set; }
 
     /// <summary>
-    /// The per-ORIGINAL-point fade factors the renderer fades by (+C42); null draws at
+    /// The per-ORIGINAL-point fade factors the renderer fades by; null draws at
     /// the curated colour. Init-only keeps the optional parameter at the call site.
     /// </summary>
     public IReadOnlyList<float>? Fade { get; init; }
