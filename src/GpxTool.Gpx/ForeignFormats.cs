@@ -14,8 +14,8 @@ public sealed record ForeignFormat(string Extension, string Name, Func<string, X
 public static class ForeignFormats
 {
     /// <summary>The format a file extension names, case-insensitive — a path's own extension rather than its whole name, so a copy's <c> (2)</c> still holds it.</summary>
-    public static ForeignFormat Of(string path) => All.FirstOrDefault(_ => Path.GetExtension(path)
-        .Equals("." + _.Extension, StringComparison.OrdinalIgnoreCase));
+    public static ForeignFormat Of(string path) => All.FirstOrDefault(format => Path.GetExtension(path)
+        .Equals("." + format.Extension, StringComparison.OrdinalIgnoreCase));
 
     /// <summary>
     /// Every format read besides GPX, by the extension <see cref="Of"/> looks it up by.

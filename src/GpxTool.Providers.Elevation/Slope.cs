@@ -63,7 +63,7 @@ public static class Slope
       {
          // Sample at pixel centres; row index counts south from the window's north edge.
          var latitude = north - (row + 0.5) / height * (north - south);
-         var index = (int)Math.Floor((window.North - latitude) / window.CellLatitude);
+         var y = (int)Math.Floor((window.North - latitude) / window.CellLatitude);
 
          for (var column = 0; column < width; column++)
          {
@@ -72,8 +72,8 @@ public static class Slope
 
             // Nearest cell, no blending; outside the window it stays NaN.
             resampled[row * width + column] =
-               index >= 0 && index < window.Rows && x >= 0 && x < window.Columns
-                  ? slopes[index * window.Columns + x]
+               y >= 0 && y < window.Rows && x >= 0 && x < window.Columns
+                  ? slopes[y * window.Columns + x]
                   : float.NaN;
          }
       }

@@ -63,16 +63,16 @@ public static class LibraryMarker
 
         var format = ReadFormat(root);
 
-        var outside = HasRepositoryAt(root);
+        var hasRepository = HasRepositoryAt(root);
 
         // Without a marker, a repository here makes the folder Foreign and none makes it Fresh. A
         // declared format above ours is Newer whether or not a repository exists; otherwise a
         // repository makes it Ours and its absence HistoryLost.
         return format is null
-            ? (outside ? new LibraryStatus(LibraryState.Foreign, null, tracks, null) : new LibraryStatus(LibraryState.Fresh, null, tracks, null))
+            ? (hasRepository ? new LibraryStatus(LibraryState.Foreign, null, tracks, null) : new LibraryStatus(LibraryState.Fresh, null, tracks, null))
             : format.Value > Format
                 ? new LibraryStatus(LibraryState.Newer, format, tracks, null)
-                : (outside
+                : (hasRepository
                     ? new LibraryStatus(LibraryState.Ours, format, tracks, null)
                     : new LibraryStatus(LibraryState.HistoryLost, format, tracks, null));
     }

@@ -144,9 +144,9 @@ public sealed class TrackHistory : IDisposable
     /// <summary>Opens the folder's existing history and brings its repository rules up to date.</summary>
     private static TrackHistory Open(string root)
     {
-        TrackHistory directory = new(new(root), root, false);
-        directory.WriteRepositoryRules();
-        return directory;
+        TrackHistory history = new(new(root), root, false);
+        history.WriteRepositoryRules();
+        return history;
     }
 
     /// <summary>Sets up the repository folder and everything the app keeps in it.</summary>
@@ -154,9 +154,9 @@ public sealed class TrackHistory : IDisposable
     {
         Repository.Init(root);
         LibraryMarker.Write(root);
-        TrackHistory directory = new(new(root), root, true);
-        directory.WriteRepositoryRules();
-        return directory;
+        TrackHistory history = new(new(root), root, true);
+        history.WriteRepositoryRules();
+        return history;
     }
 
     /// <summary>

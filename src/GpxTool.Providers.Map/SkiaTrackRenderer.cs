@@ -61,7 +61,7 @@ public sealed partial class SkiaTrackRenderer : ITrackRenderer, IDisposable
     public static List<(SKPoint at, (float nx, float ny) dir, int start)> Arrows(
         IReadOnlyList<SKPoint> line, float spacing)
     {
-        var toArrows = new List<(SKPoint at, (float nx, float ny) dir, int start)>();
+        var arrows = new List<(SKPoint at, (float nx, float ny) dir, int start)>();
         // The first chevron sits half a spacing in, so with a spacing of 40 chevrons land at 20,
         // 60, 100 px along the whole polyline, not per segment.
         var along = spacing / 2f;
@@ -78,13 +78,13 @@ public sealed partial class SkiaTrackRenderer : ITrackRenderer, IDisposable
                 continue;
             }
 
-            var dir = ((to.X - from.X) / length, (to.Y - from.Y) / length);
+            var dir = (nx: (to.X - from.X) / length, ny: (to.Y - from.Y) / length);
             // A long segment can carry several chevrons and a short one none; the carry-over in
             // along spans segment boundaries.
             while (along <= walked + length)
             {
                 var offset = along - walked;
-                toArrows.Add((new SKPoint(from.X + (dir.Item1 * offset), from.Y + (dir.Item2 * offset)), dir, i));
+                arrows.Add((new SKPoint(from.X + (dir.nx * offset), from.Y + (dir.ny * offset)), dir, i));
                 along += spacing;
             }
 
@@ -93,7 +93,7 @@ public sealed partial class SkiaTrackRenderer : ITrackRenderer, IDisposable
             walked += length;
         }
 
-        return toArrows;
+        return arrows;
     }
 
     /// <summary>
@@ -155,7 +155,7 @@ public sealed partial class SkiaTrackRenderer : ITrackRenderer, IDisposable
         {
             _arrow.Color = style.Colour;
             _arrow.IsAntialias = _arrowEdge.IsAntialias = style.Antialias;
-            foreach (var (at, nextDir, start) in Arrows(line, style.ArrowSpacing))
+            foreach (var (at, dir, start) in Arrows(line, style.ArrowSpacing))
             {
                 // start and start + 1 are the two ends of the segment the chevron lies on.
                 var lambda = fade == null ? 0f : (Fade(start) + Fade(start + 1)) / 2f;
@@ -167,13 +167,13 @@ public sealed partial class SkiaTrackRenderer : ITrackRenderer, IDisposable
                 _arrow.Color = Faded(style.Colour, lambda);
                 // The tip sits half a length ahead of the position and the base half behind, so
                 // the chevron is centred on its spot.
-                var rear = new SKPoint(at.X - (nextDir.nx * arrowAlong / 2f), at.Y - (nextDir.ny * arrowAlong / 2f));
+                var rear = new SKPoint(at.X - (dir.nx * arrowAlong / 2f), at.Y - (dir.ny * arrowAlong / 2f));
                 _head.Reset();
-                _head.MoveTo(at.X + (nextDir.nx * arrowAlong / 2f), at.Y + (nextDir.ny * arrowAlong / 2f));
+                _head.MoveTo(at.X + (dir.nx * arrowAlong / 2f), at.Y + (dir.ny * arrowAlong / 2f));
                 // (-ny, nx) is the direction turned a right angle, giving the two rear corners on
                 // either side of the line.
-                _head.LineTo(rear.X - (nextDir.ny * arrowHalf), rear.Y + (nextDir.nx * arrowHalf));
-                _head.LineTo(rear.X + (nextDir.ny * arrowHalf), rear.Y - (nextDir.nx * arrowHalf));
+                _head.LineTo(rear.X - (dir.ny * arrowHalf), rear.Y + (dir.nx * arrowHalf));
+                _head.LineTo(rear.X + (dir.ny * arrowHalf), rear.Y - (dir.nx * arrowHalf));
                 _head.Close();
                 canvas.DrawPath(_head, _arrow);
                 // The white edge goes on after the fill so it stays visible over it.

@@ -246,7 +246,7 @@ public sealed record AppSettings
         bool? online = null, collapse = null, variants = null, console = null;
         string? language = null;
         double? radius = null, interval = null;
-        (double, double)? fade = null;
+        (double Near, double Far)? fade = null;
         string? accent = null;
         IReadOnlyList<double>? breakpoints = null;
         string? server = null, profile = null;
@@ -435,8 +435,8 @@ public sealed record AppSettings
             CollapseStacks = collapse ?? true,
             StackRadiusMetres = radius ?? 0,
             FreehandIntervalMetres = interval ?? DefaultFreehandIntervalMetres,
-            FadeNearMetres = fade?.Item1 ?? DefaultFadeNearMetres,
-            FadeFarMetres = fade?.Item2 ?? DefaultFadeFarMetres,
+            FadeNearMetres = fade?.Near ?? DefaultFadeNearMetres,
+            FadeFarMetres = fade?.Far ?? DefaultFadeFarMetres,
             Accent = accent ?? DefaultAccent,
             Variants = variants ?? false,
             Console = console,

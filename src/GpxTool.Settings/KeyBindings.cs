@@ -161,7 +161,7 @@ public sealed class KeyBindings
         var present = new System.Collections.Generic.HashSet<string>(System.StringComparer.OrdinalIgnoreCase);
         bool withdrawn = false;
         var modifier = EditModifier.Ctrl;
-        bool modifierWritten = false; // written back when missing or not understood
+        bool modifierUnderstood = false; // written back when missing or not understood
 
         // The section filter takes only the sections that appear in the command list; draw is
         // among them, which is what lets the modifier line be read at all.
@@ -174,9 +174,9 @@ public sealed class KeyBindings
                     bool known = Enum.GetNames<EditModifier>().Contains(value,
                         StringComparer.OrdinalIgnoreCase);
                     // The value must be one of the enum names, compared without case; a number or
-                    // an unknown word leaves the modifier at Ctrl and modifierWritten false, so the
+                    // an unknown word leaves the modifier at Ctrl and modifierUnderstood false, so the
                     // line counts as not understood and is written back as ctrl.
-                    modifierWritten = known && Enum.TryParse(value, true, out modifier);
+                    modifierUnderstood = known && Enum.TryParse(value, true, out modifier);
                     return true;
                 }
 
@@ -206,7 +206,7 @@ public sealed class KeyBindings
         // The file is rewritten only when something is off: a withdrawn command was found, the
         // modifier line was missing or not understood, or some listed command has no line. A file
         // already complete and current is left untouched.
-        if (withdrawn || !modifierWritten || CommandIds.Any(id => !present.Contains(id)))
+        if (withdrawn || !modifierUnderstood || CommandIds.Any(id => !present.Contains(id)))
         {
             // The lines as read are passed on, so that comments, headings and values already in
             // the file stay where they were; only missing lines are added and withdrawn ones

@@ -489,14 +489,14 @@ namespace TerrainNet
             // are needed; anything after is ignored.
             if (file.Length >= 7)
             {
-                char laterat = char.ToUpperInvariant(file[0]);
-                char meridian = char.ToUpperInvariant(file[3]);
+                char northSouth = char.ToUpperInvariant(file[0]);
+                char eastWest = char.ToUpperInvariant(file[3]);
 
-                if ((laterat == 'N' || laterat == 'S') && (meridian == 'E' || meridian == 'W') &&
+                if ((northSouth == 'N' || northSouth == 'S') && (eastWest == 'E' || eastWest == 'W') &&
                     int.TryParse(file.Substring(1, 2), NumberStyles.None, CultureInfo.InvariantCulture, out int latitude) &&
                     int.TryParse(file.Substring(4, 3), NumberStyles.None, CultureInfo.InvariantCulture, out int longitude))
                 {
-                    return (laterat == 'S' ? -latitude : latitude, meridian == 'W' ? -longitude : longitude);
+                    return (northSouth == 'S' ? -latitude : latitude, eastWest == 'W' ? -longitude : longitude);
                 }
             }
 

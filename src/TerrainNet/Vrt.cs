@@ -49,10 +49,10 @@ namespace TerrainNet
             }
 
             // A subClass marks a derived or warped dataset rather than a plain list of sources.
-            XAttribute mosaic = root.Attribute("subClass");
-            if (mosaic != null)
+            XAttribute subClass = root.Attribute("subClass");
+            if (subClass != null)
             {
-                throw Unsupported("a " + mosaic.Value + " - only a plain mosaic of tiles is read");
+                throw Unsupported("a " + subClass.Value + " - only a plain mosaic of tiles is read");
             }
 
             int width = Int(root, "rasterXSize");
@@ -71,10 +71,10 @@ namespace TerrainNet
                 .FirstOrDefault(candidate => (string)candidate.Attribute("band") == "1") ??
                 throw Bad("it has no band 1");
 
-            XAttribute banked = band.Attribute("subClass");
-            if (banked != null)
+            XAttribute bandSubClass = band.Attribute("subClass");
+            if (bandSubClass != null)
             {
-                throw Unsupported("a " + banked.Value + " band - only plain sources are read");
+                throw Unsupported("a " + bandSubClass.Value + " band - only plain sources are read");
             }
 
             if ((string)band.Attribute("dataType") != "Int16")
