@@ -139,7 +139,7 @@ public sealed class Outing
         return new Track(Spine.Name, points);
     }
 
-    public IEnumerable<Row> Table(double climbThreshold = 10)
+    public IEnumerable<Row> Table(double climbThreshold = Figures.DefaultClimbThresholdMetres)
     {
         // Only variants that compose into a whole route give whole-route figures; the rest report
         // their own track.

@@ -8,7 +8,7 @@ namespace GpxTool.Providers.Elevation;
 /// </summary>
 public sealed class ElevationResolver
 {
-   public ElevationChange Preview(Track track, Selection? selection = null, double climbThreshold = 10)
+   public ElevationChange Preview(Track track, Selection? selection = null, double climbThreshold = Figures.DefaultClimbThresholdMetres)
    {
       var chosen  = (selection ?? Selection.Of(track)).ClampedTo(track);
       // Figures are taken over the whole track even when only part is chosen, so before and after

@@ -104,7 +104,7 @@ public sealed class TrackHistory : IDisposable
             LibraryState.Ours => Open(root),
             LibraryState.HistoryLost or LibraryState.Fresh => Create(root),
             LibraryState.Foreign => throw new Refusal("Reason.ForeignRepository", root),
-            LibraryState.Newer => throw new Refusal("Reason.NewerLibrary", root, status.Format, 1),
+            LibraryState.Newer => throw new Refusal("Reason.NewerLibrary", root, status.Format, LibraryMarker.Format),
             LibraryState.Missing => throw new Refusal("Reason.LibraryMissing", root),
             _ => throw new Refusal("Reason.LibraryUnreadable", root, status.Detail),
         };
@@ -215,7 +215,7 @@ public sealed class TrackHistory : IDisposable
         fence.AddRange(TrackFileExtensions.Select(e => "!*." + e));
         fence.Add("!.gitignore");
         fence.Add("!.gitattributes");
-        fence.Add("!.unigpx");
+        fence.Add("!" + LibraryMarker.FileName);
         fence.Add(BlockEnd);
         fence.Add("");
         // The empty last entry makes the joined block end in a newline, so the user's lines start
@@ -239,7 +239,7 @@ public sealed class TrackHistory : IDisposable
         // Goes with "* -text" in .gitattributes. Both are needed to keep bytes exact whatever the
         // machine's git settings are.
         _repo.Config.Set("core.autocrlf", false);
-        var marker = Path.Combine(Root, ".unigpx");
+        var marker = Path.Combine(Root, LibraryMarker.FileName);
         if (!File.Exists(marker)) LibraryMarker.Write(Root);
 
         // Two separate versions. Commit returns null for paths that are unaltered, so reopening an
@@ -291,7 +291,7 @@ public sealed class TrackHistory : IDisposable
             {
                 // Staging the vanished old path removes it from the index, so the version records
                 // a removal and an addition together.
-                if (Commit([was, path], "[moved] Moved " + Path.GetFileNameWithoutExtension(was) + " to " + Path.GetFileNameWithoutExtension(path)) is { } moved)
+                if (Commit([was, path], MovedMark + "Moved " + Path.GetFileNameWithoutExtension(was) + " to " + Path.GetFileNameWithoutExtension(path)) is { } moved)
                     versions.Add(moved);
             }
             else if (RecordAsArrived(path) is { } arrived)
@@ -325,7 +325,7 @@ public sealed class TrackHistory : IDisposable
 
     // A rename is filed as a move: the old and the new path in one version.
     public TrackVersion? RecordRename(string was, string now) =>
-        Commit([was, now], "[moved] Renamed " + Path.GetFileNameWithoutExtension(was) + " to " + Path.GetFileNameWithoutExtension(now));
+        Commit([was, now], MovedMark + "Renamed " + Path.GetFileNameWithoutExtension(was) + " to " + Path.GetFileNameWithoutExtension(now));
 
     public bool Name(string versionId, string name)
     {

@@ -177,5 +177,5 @@ public static class CompoundFile
     private static TrackPoint Point(XElement trkpt) => new(
         GpxElements.Number(trkpt.Attribute("lat")?.Value) ?? 0,
         GpxElements.Number(trkpt.Attribute("lon")?.Value) ?? 0,
-        null, null, 0L, false);
+        null, null, TrackPoint.None, false);
 }

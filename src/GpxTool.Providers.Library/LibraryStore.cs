@@ -210,7 +210,7 @@ public sealed class LibraryStore : IDisposable
             var document = GpxDocument.Load(path);
             var mapped = new GpxTrackMapper().Read(document);
             var tracks = mapped
-                .Select(m => new TrackSummary(m.Track.Name, m.Track.Count, Core.Figures.Of(m.Track, 10)))
+                .Select(m => new TrackSummary(m.Track.Name, m.Track.Count, Core.Figures.Of(m.Track, Core.Figures.DefaultClimbThresholdMetres)))
                 .ToList();
             var waypoints = document.Xml.Descendants()
                 .Count(e => e.Name.LocalName == "wpt");

@@ -368,7 +368,7 @@ public sealed record AppSettings
                     {
                         if (!IsHexColour(value))
                             throw Ini.Bad(path, line, value.Length == 0
-                                ? $"empty where {AccentKey} wants a hex colour like #F28C1B"
+                                ? $"empty where {AccentKey} wants a hex colour like {DefaultAccent}"
                                 : $"'{value}' where {AccentKey} wants a hex colour like {DefaultAccent}");
                         accent = value;
                     }
