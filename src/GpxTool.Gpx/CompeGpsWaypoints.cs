@@ -48,20 +48,20 @@ public static class CompeGpsWaypoints
                 case 'B':
                     if (!rest.Equals("UTF-8", StringComparison.OrdinalIgnoreCase))
                     {
-                        throw new Refusal("Reason.NotUtf8", rest);
+                        throw new Refusal(Reasons.NotUtf8, rest);
                     }
                     break;
                 case 'G':
                     if (!rest.Equals("WGS 84", StringComparison.OrdinalIgnoreCase))
                     {
-                        throw new Refusal("Reason.NotWgs84", rest);
+                        throw new Refusal(Reasons.NotWgs84, rest);
                     }
                     sawHeader = true;
                     break;
                 case 'W':
                     if (!sawHeader)
                     {
-                        throw new Refusal("Reason.NotTwoNav");
+                        throw new Refusal(Reasons.NotTwoNav);
                     }
                     gpx.Add(waypoint = Waypoint(rest, zone));
                     break;
@@ -79,7 +79,7 @@ public static class CompeGpsWaypoints
         // A file with no G line is refused even when it has no waypoints.
         if (!sawHeader)
         {
-            throw new Refusal("Reason.NotTwoNav");
+            throw new Refusal(Reasons.NotTwoNav);
         }
 
         return new XDocument(new XDeclaration("1.0", "UTF-8", null), gpx);
@@ -92,7 +92,7 @@ public static class CompeGpsWaypoints
         string[] part = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
         if (part.Length < 4 || part[1] != "A")
         {
-            throw new Refusal("Reason.NotDegrees", line);
+            throw new Refusal(Reasons.NotDegrees, line);
         }
 
         // Children are added in the order GPX 1.1 requires inside wpt: ele, time, name, desc, then
@@ -135,7 +135,7 @@ public static class CompeGpsWaypoints
         string number = text.TrimEnd('N', 'S', 'E', 'W', 'º', '°');
         if (!double.TryParse(number, NumberStyles.Float, CultureInfo.InvariantCulture, out _))
         {
-            throw new Refusal("Reason.NotACoordinate", text);
+            throw new Refusal(Reasons.NotACoordinate, text);
         }
         // Only a trailing negative-hemisphere letter negates, so latitude "12.5S" gives "-12.5"
         // while "12.5N" or "12.5" stay positive.

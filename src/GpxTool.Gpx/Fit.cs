@@ -72,7 +72,7 @@ public static class Fit
         if (size < 12 || start + size > bytes.Length
             || Encoding.ASCII.GetString(bytes, start + 8, 4) != ".FIT")
             return start == 0
-                ? throw new Refusal("Reason.NotFit")
+                ? throw new Refusal(Reasons.NotFit)
                 // Bytes after a finished section that do not begin another one end the chain.
                 : null;
 
@@ -84,7 +84,7 @@ public static class Fit
         bool whole = end + 2 <= bytes.Length;
         if (whole && Crc(bytes.AsSpan(start, (int)(end - start))) != BinaryPrimitives
                 .ReadUInt16LittleEndian(bytes.AsSpan((int)end)))
-            throw new Refusal("Reason.FitChecksum");
+            throw new Refusal(Reasons.FitChecksum);
         // Without a check word, the data is read up to the last byte rather than refused.
         int dataEnd = whole ? (int)end : bytes.Length;
         // Every section starts with its own 16 empty definition slots, so a slot from an earlier
@@ -118,7 +118,7 @@ public static class Fit
             int slot = (header & 0x80) != 0 ? (header >> 5) & 3 : header & 0x0f;
             // A data message whose slot has not been defined yet cannot be measured, so the rest
             // of the section cannot be found and the whole file is refused.
-            Definition kind = definitions[slot] ?? throw new Refusal("Reason.FitUndefined");
+            Definition kind = definitions[slot] ?? throw new Refusal(Reasons.FitUndefined);
             // A message cut off by the end of the data ends the section instead of reading past
             // it.
             if (at + kind.Length > dataEnd) break;
@@ -248,17 +248,17 @@ public static class Fit
     /// </summary>
     private static string Empty(byte? type) => type switch
     {
-        null => "Reason.FitNoTrack",
+        null => Reasons.FitNoTrack,
         // An activity: its points carry no position.
-        4 => "Reason.FitActivityWithoutPosition",
+        4 => Reasons.FitActivityWithoutPosition,
         // A course without a point along it.
-        6 => "Reason.FitEmptyCourse",
-        2 => "Reason.FitSettings",
-        5 => "Reason.FitWorkout",
-        9 => "Reason.FitWeight",
+        6 => Reasons.FitEmptyCourse,
+        2 => Reasons.FitSettings,
+        5 => Reasons.FitWorkout,
+        9 => Reasons.FitWeight,
         // Monitoring files.
-        15 or 28 or 32 => "Reason.FitMonitoring",
-        _ => "Reason.FitNoTrack",
+        15 or 28 or 32 => Reasons.FitMonitoring,
+        _ => Reasons.FitNoTrack,
     };
 
     /// <summary>The FIT CRC-16 over a section's header and data — the file's own check word is compared with it.</summary>

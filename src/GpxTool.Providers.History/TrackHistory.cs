@@ -103,10 +103,10 @@ public sealed class TrackHistory : IDisposable
         {
             LibraryState.Ours => Open(root),
             LibraryState.HistoryLost or LibraryState.Fresh => Create(root),
-            LibraryState.Foreign => throw new Refusal("Reason.ForeignRepository", root),
-            LibraryState.Newer => throw new Refusal("Reason.NewerLibrary", root, status.Format, LibraryMarker.Format),
-            LibraryState.Missing => throw new Refusal("Reason.LibraryMissing", root),
-            _ => throw new Refusal("Reason.LibraryUnreadable", root, status.Detail),
+            LibraryState.Foreign => throw new Refusal(Reasons.ForeignRepository, root),
+            LibraryState.Newer => throw new Refusal(Reasons.NewerLibrary, root, status.Format, LibraryMarker.Format),
+            LibraryState.Missing => throw new Refusal(Reasons.LibraryMissing, root),
+            _ => throw new Refusal(Reasons.LibraryUnreadable, root, status.Detail),
         };
     }
 
@@ -119,7 +119,7 @@ public sealed class TrackHistory : IDisposable
     {
         var root = Path.GetFullPath(libraryRoot);
         if (!LibraryMarker.HasRepositoryAt(root))
-            throw new Refusal("Reason.NothingToAdopt", root);
+            throw new Refusal(Reasons.NothingToAdopt, root);
         // The marker is written before the repository is opened and its rules are written.
         LibraryMarker.Write(root);
         TrackHistory adopted = new(new(root), root, false);

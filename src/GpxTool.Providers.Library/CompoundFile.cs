@@ -72,7 +72,7 @@ public static class CompoundFile
         string path = Path.Combine(folder, name + ".gpx");
         // An existing file is never overwritten.
         if (File.Exists(path))
-            throw new Refusal("Reason.AppearedWhileSeparating", path);
+            throw new Refusal(Reasons.AppearedWhileSeparating, path);
         source.With(xml).Save(path);
         return path;
     }

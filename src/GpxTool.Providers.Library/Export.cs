@@ -23,7 +23,7 @@ public static class Export
     {
         if (!Directory.Exists(outingFolder))
         {
-            throw new Strings.Refusal("Reason.NoOutingFolder", outingFolder);
+            throw new Strings.Refusal(Strings.Reasons.NoOutingFolder, outingFolder);
         }
 
         var documents = TrackFiles(outingFolder)
@@ -31,7 +31,7 @@ public static class Export
             .ToList();
         if (documents.Count == 0)
         {
-            throw new Strings.Refusal("Reason.NothingToExport", outingFolder);
+            throw new Strings.Refusal(Strings.Reasons.NothingToExport, outingFolder);
         }
 
         // Voor we iets schrijven: twee bronnen met dezelfde naam zouden elkaar overschrijven.
@@ -42,7 +42,7 @@ public static class Export
         // clash and the export is refused before anything is written.
         if (copies.GroupBy(p => p.Destination, StringComparer.OrdinalIgnoreCase).FirstOrDefault(g => g.Count() > 1) is { } clash)
         {
-            throw new Strings.Refusal("Reason.ExportClash", string.Join(", ", clash.Select(p => p.source)), Path.GetFileName(clash.Key));
+            throw new Strings.Refusal(Strings.Reasons.ExportClash, string.Join(", ", clash.Select(p => p.source)), Path.GetFileName(clash.Key));
         }
 
         // Every destination is checked before the first copy, so an existing file refuses the
@@ -76,7 +76,7 @@ public static class Export
     {
         if (!Directory.Exists(outingFolder))
         {
-            throw new Strings.Refusal("Reason.NoOutingFolder", outingFolder);
+            throw new Strings.Refusal(Strings.Reasons.NoOutingFolder, outingFolder);
         }
         RefuseIfPresent(destinationFile);
 
@@ -86,7 +86,7 @@ public static class Export
         // variants into.
         if (!File.Exists(Path.Combine(outingFolder, spineFile)))
         {
-            throw new Strings.Refusal("Reason.NotAFamily", outingFolder, spineFile);
+            throw new Strings.Refusal(Strings.Reasons.NotAFamily, outingFolder, spineFile);
         }
 
         var mapper = new GpxTrackMapper();
@@ -104,7 +104,7 @@ public static class Export
 
         // Null when the spine file holds no track, which is refused here.
         var spine = documents.FirstOrDefault(d => d.Value.fileName.Equals(spineFile, StringComparison.OrdinalIgnoreCase)).Key
-            ?? throw new Strings.Refusal("Reason.SpineWithoutTrack", spineFile);
+            ?? throw new Strings.Refusal(Strings.Reasons.SpineWithoutTrack, spineFile);
         
         var outing = GpxTool.Core.Outing.Of(spine, documents.Keys);
 
@@ -139,18 +139,18 @@ public static class Export
         var moved = active.Where(v => v.IsBroken).ToList();
         if (moved.Count > 0)
         {
-            throw new Strings.Refusal("Reason.JunctionMoved", string.Join(", ", moved.Select(v => documents[v.Track].fileName)));
+            throw new Strings.Refusal(Strings.Reasons.JunctionMoved, string.Join(", ", moved.Select(v => documents[v.Track].fileName)));
         }
 
         var loose = active.Where(v => !v.IsThrough).ToList();
         if (loose.Count > 0)
         {
-            throw new Strings.Refusal("Reason.VariantLoose", string.Join(", ", loose.Select(v => documents[v.Track].fileName)));
+            throw new Strings.Refusal(Strings.Reasons.VariantLoose, string.Join(", ", loose.Select(v => documents[v.Track].fileName)));
         }
 
         // Geen spoor terug betekent: de varianten overlappen.
         return outing.Compose(active)
-            ?? throw new Strings.Refusal("Reason.VariantsOverlap", string.Join(", ", active.Select(v => documents[v.Track].fileName)));
+            ?? throw new Strings.Refusal(Strings.Reasons.VariantsOverlap, string.Join(", ", active.Select(v => documents[v.Track].fileName)));
     }
 
     /// <summary>
@@ -170,8 +170,8 @@ public static class Export
         // first one in the outing wins.
         var variant = outing.Variants.FirstOrDefault(v => documents[v.Track].fileName.Equals(wanted, StringComparison.OrdinalIgnoreCase))
             ?? throw new Strings.Refusal(
-                wanted.Equals(spineFile, StringComparison.OrdinalIgnoreCase) ? "Reason.IsTheSpine"
-                    : documents.Values.Any(d => d.fileName.Equals(wanted, StringComparison.OrdinalIgnoreCase)) ? "Reason.NotAVariant" : "Reason.NoSuchFile",
+                wanted.Equals(spineFile, StringComparison.OrdinalIgnoreCase) ? Strings.Reasons.IsTheSpine
+                    : documents.Values.Any(d => d.fileName.Equals(wanted, StringComparison.OrdinalIgnoreCase)) ? Strings.Reasons.NotAVariant : Strings.Reasons.NoSuchFile,
                 wanted);
         return variant;
     }
@@ -190,7 +190,7 @@ public static class Export
     {
         if (File.Exists(destination))
         {
-            throw new Strings.Refusal("Reason.ExportOver", destination);
+            throw new Strings.Refusal(Strings.Reasons.ExportOver, destination);
         }
     }
 }

@@ -238,9 +238,9 @@ public sealed class LibraryStore : IDisposable
             // load errors.
             var bytes = File.ReadAllBytes(path);
             if (bytes.Length == 0)
-                return new Refusal("Reason.Empty");
+                return new Refusal(Reasons.Empty);
             if (Array.TrueForAll(bytes, b => b == 0))
-                return new Refusal("Reason.Lost", bytes.Length);
+                return new Refusal(Reasons.Lost, bytes.Length);
         }
         catch (Exception again)
         {
@@ -248,7 +248,7 @@ public sealed class LibraryStore : IDisposable
             ex = again;
         }
         // A Refusal thrown while loading keeps its own message.
-        return ex as Refusal ?? new Refusal(ex, "Reason.SystemSaid", ex.Message);
+        return ex as Refusal ?? new Refusal(ex, Reasons.SystemSaid, ex.Message);
     }
 
     public void Dispose()

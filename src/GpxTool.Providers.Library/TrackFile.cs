@@ -37,7 +37,7 @@ public static class TrackFile
     {
         // Refuses instead of overwriting; unlike Write, it takes the path as given.
         if (File.Exists(path))
-            throw new Refusal("Reason.AlreadyExists", Path.GetFileName(path));
+            throw new Refusal(Reasons.AlreadyExists, Path.GetFileName(path));
         var document = GpxDocument.NewTrack(Path.GetFileNameWithoutExtension(path), "\r\n");
         // With no points the file is written holding its empty, named track.
         if (points.Count > 0)

@@ -1,6 +1,7 @@
 using System.Globalization;
 using System.Net.Http;
 using System.Text.Json;
+using GpxTool.Providers.Strings;
 
 namespace GpxTool.Providers.Routing;
 
@@ -70,7 +71,7 @@ public sealed class BRouter
         catch (HttpRequestException ex)
         {
             // The server could not be reached at all.
-            throw new RoutingException(ex, "Reason.RouterUnreachable", _server);
+            throw new RoutingException(ex, Reasons.RouterUnreachable, _server);
         }
 
         using var response = reply;
@@ -85,9 +86,9 @@ public sealed class BRouter
         {
             string text = body.Trim();
             throw text.Length > 0
-                ? new RoutingException("Reason.RouterSaid", _server, text)
+                ? new RoutingException(Reasons.RouterSaid, _server, text)
                 : new RoutingException(
-                    "Reason.RouterStatus", _server, (int)response.StatusCode,
+                    Reasons.RouterStatus, _server, (int)response.StatusCode,
                     _profile);
         }
 
@@ -110,7 +111,7 @@ public sealed class BRouter
         {
             // The router answered, so what it said is passed along.
             throw new RoutingException(ex,
-                "Reason.RouterSaid", _server, body.Trim());
+                Reasons.RouterSaid, _server, body.Trim());
         }
     }
 }
