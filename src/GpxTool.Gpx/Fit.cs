@@ -128,7 +128,7 @@ public static class Fit
 
         // The next section starts after the two check-word bytes. A section with no check word
         // ends the chain.
-        return whole ? (int)end + 2 : (int?)null;
+        return whole ? (int)end + 2 : null;
     }
 
     /// <summary>

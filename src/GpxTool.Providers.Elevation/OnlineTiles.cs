@@ -36,14 +36,11 @@ public sealed class OnlineTiles
    /// </summary>
    public static IReadOnlyList<string> Under(IEnumerable<(double latitude, double longitude)> points)
    {
-      var names = new List<string>();
-
       // Floor, not truncation, so a point at -0.5 lands in tile -1, e.g. S01 rather than N00.
-      names.AddRange(points.Select(point => ((int)Math.Floor(point.latitude), (int)Math.Floor(point.longitude)))
-                           .Distinct()
-                           .Select(tile => Name(tile.Item1, tile.Item2)));
-
-      return names;
+      return points.Select(point => (South: (int)Math.Floor(point.latitude), West: (int)Math.Floor(point.longitude)))
+                   .Distinct()
+                   .Select(tile => Name(tile.South, tile.West))
+                   .ToList();
    }
 
    public static string Name(int south, int west)
@@ -56,13 +53,9 @@ public sealed class OnlineTiles
    /// <summary>Tiles the cache lacks — those the server has not answered for stay off the list.</summary>
    public IReadOnlyList<string> Missing(IEnumerable<string> names)
    {
-      var missing = new List<string>();
-
       // A .none marker counts as settled, so a tile the server lacked is not fetched again until
       // the marker is removed.
-      missing.AddRange(names.Where(name => !File.Exists(Hgt(name)) && !File.Exists(None(name))));
-
-      return missing;
+      return names.Where(name => !File.Exists(Hgt(name)) && !File.Exists(None(name))).ToList();
    }
 
    /// <summary>

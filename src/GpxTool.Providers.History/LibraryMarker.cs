@@ -54,7 +54,7 @@ public static class LibraryMarker
         {
             // The count is recursive, so one unreadable subfolder anywhere marks the whole library
             // unreadable.
-            tracks = System.Linq.Enumerable.Count(Directory.EnumerateFiles(root, "*.gpx", SearchOption.AllDirectories));
+            tracks = Directory.EnumerateFiles(root, "*.gpx", SearchOption.AllDirectories).Count();
         }
         catch (Exception ex) when (ex is UnauthorizedAccessException or IOException)
         {

@@ -336,8 +336,7 @@ public sealed class TrackHistory : IDisposable
             // An unknown version id gives false and writes no note.
             if (_repo.Lookup<Commit>(versionId) is not { } commit) return false;
 
-            var when = DateTimeOffset.Now;
-            Signature signature = new(_who.Name, _who.Email, when);
+            Signature signature = new(_who.Name, _who.Email, DateTimeOffset.Now);
             _repo.Notes.Add(commit.Id, name, signature, signature, NamesNamespace);
             return true;
         }
@@ -437,8 +436,7 @@ public sealed class TrackHistory : IDisposable
             // version. That gives null, not an empty version.
             if (paths.All(path => _repo.RetrieveStatus(path) == FileStatus.Unaltered)) return null;
 
-            var when = DateTimeOffset.Now;
-            Signature signature = new(_who.Name, _who.Email, when);
+            Signature signature = new(_who.Name, _who.Email, DateTimeOffset.Now);
             // The mark lives in the message and Describe strips it again. The returned version
             // carries the plain description.
             var marked = named ? NamedMark + description : description;

@@ -168,12 +168,11 @@ public static class Export
 
         // Only the file name is compared, case-insensitively; when two variants share it, the
         // first one in the outing wins.
-        var variant = outing.Variants.FirstOrDefault(v => documents[v.Track].fileName.Equals(wanted, StringComparison.OrdinalIgnoreCase))
+        return outing.Variants.FirstOrDefault(v => documents[v.Track].fileName.Equals(wanted, StringComparison.OrdinalIgnoreCase))
             ?? throw new Strings.Refusal(
                 wanted.Equals(spineFile, StringComparison.OrdinalIgnoreCase) ? Strings.Reasons.IsTheSpine
                     : documents.Values.Any(d => d.fileName.Equals(wanted, StringComparison.OrdinalIgnoreCase)) ? Strings.Reasons.NotAVariant : Strings.Reasons.NoSuchFile,
                 wanted);
-        return variant;
     }
 
     /// <summary>

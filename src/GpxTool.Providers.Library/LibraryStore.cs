@@ -18,7 +18,7 @@ public sealed class LibraryStore : IDisposable
     /// The file extensions the library lists: gpx, mbtiles and those of every foreign format.
     /// </summary>
     public static readonly string[] Extensions =
-        [.. ("gpx mbtiles".Split(' ')), .. ForeignFormats.All.Select(f => f.Extension)];
+        ["gpx", "mbtiles", .. ForeignFormats.All.Select(f => f.Extension)];
 
     /// <summary>
     /// Guards only the swap of _files and _folders; readers get the whole old or whole new lists,

@@ -378,8 +378,8 @@ public sealed record AppSettings
                         // an empty line is an error rather than the default bands.
                         breakpoints = Breakpoints(value) ?? throw Ini.Bad(path, line,
                             value.Length == 0
-                                ? $"empty where {BreakpointsKey} wants ascending percentages like 5, {"10, 15"}"
-                                : $"'{value}' where {BreakpointsKey} wants ascending percentages like {"5, 10, 15"}");
+                                ? $"empty where {BreakpointsKey} wants ascending percentages like 5, 10, 15"
+                                : $"'{value}' where {BreakpointsKey} wants ascending percentages like 5, 10, 15");
                     }
                     else if (Ini.Same(section, RoutingSection) && Ini.Same(key, ServerKey))
                     {
@@ -452,7 +452,7 @@ public sealed record AppSettings
         if (settings.ZoomSpeed <= 0)
             throw new InvalidOperationException(
                 $"{path} sets {ZoomSpeedKey} to {settings.ZoomSpeed.ToString(CultureInfo.InvariantCulture)}; " +
-                $"it has to be greater than zero, or the wheel does nothing.");
+                "it has to be greater than zero, or the wheel does nothing.");
         if (settings.ClimbThresholdMetres <= 0)
             throw new InvalidOperationException(
                 $"{path} sets {Threshold} to {settings.ClimbThresholdMetres.ToString(CultureInfo.InvariantCulture)}; it " +

@@ -32,12 +32,12 @@ public sealed class KeyBindings
     /// Every known command, by its section-dot-command id, with what is bound to it -
     /// empty when nothing is.
     /// </summary>
-    private readonly System.Collections.Generic.Dictionary<string, string> _bindings;
+    private readonly Dictionary<string, string> _bindings;
 
     private const string ModifierSection = "draw";
     private const string ModifierKey = "modifier";
 
-    private KeyBindings(System.Collections.Generic.Dictionary<string, string> bindings,
+    private KeyBindings(Dictionary<string, string> bindings,
         EditModifier modifier)
     {
         _bindings = bindings;
@@ -60,10 +60,10 @@ public sealed class KeyBindings
         _bindings.GetValueOrDefault(command, "");
 
     /// <summary>Every command, with what is bound to it - for the Help window.</summary>
-    public System.Collections.Generic.IReadOnlyDictionary<string, string> All => _bindings;
+    public IReadOnlyDictionary<string, string> All => _bindings;
 
     /// <summary>Only the ones with something bound - what the menus read.</summary>
-    public System.Collections.Generic.IEnumerable<(string Section, string Command)> Bound =>
+    public IEnumerable<(string Section, string Command)> Bound =>
         _bindings.Where(b => b.Value.Length > 0).Select(b => (b.Key[..b.Key.IndexOf('.')], b.Key[(b.Key.IndexOf('.') + 1)..]));
 
     /// <summary><c>%APPDATA%\UniGpx\keys.ini</c>.</summary>
@@ -74,7 +74,7 @@ public sealed class KeyBindings
     /// out of this list should be added to the withdrawn set, or its line will be refused as
     /// unknown.
     /// </summary>
-    public static readonly System.Collections.Generic.IReadOnlyList<(string Section, string Command)> Commands =
+    public static readonly IReadOnlyList<(string Section, string Command)> Commands =
     [
         ("selection", "all"), ("selection", "none"), ("selection", "toEnd"),
         ("selection", "toStart"), ("selection", "extendNext"), ("selection", "extendPrevious"),
@@ -128,9 +128,9 @@ public sealed class KeyBindings
     /// Gone from the application, and therefore from the map: accepted when the file is
     /// read, and taken out of it when it is written.
     /// </summary>
-    private static readonly System.Collections.Generic.HashSet<string> Withdrawn = new(
+    private static readonly HashSet<string> Withdrawn = new(
         ["variant.snap", "variant.connect", "variant.detach", "track.append"],
-        System.StringComparer.OrdinalIgnoreCase);
+        StringComparer.OrdinalIgnoreCase);
 
     private static readonly string[] FileHeader =
     [
@@ -158,7 +158,7 @@ public sealed class KeyBindings
         var bindings = Unbound();
         // Tracks which commands had a line of their own; a command that had none is what makes the
         // file be written back.
-        var present = new System.Collections.Generic.HashSet<string>(System.StringComparer.OrdinalIgnoreCase);
+        var present = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         bool withdrawn = false;
         var modifier = EditModifier.Ctrl;
         bool modifierUnderstood = false; // written back when missing or not understood
@@ -229,7 +229,7 @@ public sealed class KeyBindings
         Write(path, Ini.Read(path));
     }
 
-    private void Write(string path, System.Collections.Generic.List<string> lines)
+    private void Write(string path, List<string> lines)
     {
         // An empty list means a missing or empty file: the header goes first, so that it sits
         // above every section written after it.
@@ -263,8 +263,8 @@ public sealed class KeyBindings
     /// Ids compare without case, so a file writing History.Undo reaches the same entry as
     /// history.undo.
     /// </summary>
-    private static System.Collections.Generic.Dictionary<string, string> Unbound() =>
-        CommandIds.ToDictionary(id => id, _ => "", System.StringComparer.OrdinalIgnoreCase);
+    private static Dictionary<string, string> Unbound() =>
+        CommandIds.ToDictionary(id => id, _ => "", StringComparer.OrdinalIgnoreCase);
 
     /// <summary>
     /// The section-dot-command ids - what can be asked for by name.

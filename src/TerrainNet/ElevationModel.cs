@@ -188,7 +188,7 @@ namespace TerrainNet
             double? east = Blend(corners[2], corners[3], across);
 
             return west == null || east == null
-                ? (double?)null
+                ? null
                 : west.Value + ((east.Value - west.Value) * down);
         }
 
@@ -397,15 +397,14 @@ namespace TerrainNet
                 _row = new byte[bytes];
             }
 
-            Stream stream = _stream;
             // Byte offset of the sample: two bytes each, rows of _size samples.
-            stream.Position = (((long)row * _size) + column) * 2;
+            _stream.Position = (((long)row * _size) + column) * 2;
 
             int done = 0;
 
             while (done < bytes)
             {
-                int read = stream.Read(_row, done, bytes - done);
+                int read = _stream.Read(_row, done, bytes - done);
 
                 if (read == 0)
                 {
