@@ -486,8 +486,8 @@ public sealed record AppSettings
         var listed = new List<double>();
         foreach (var part in parts)
         {
-            // Each number has to be above 0, and line 452 requires each to be strictly above the
-            // one before. For example, "5, 10, 10" and "0, 5" both give null.
+            // Each number has to be above 0, and the second check requires each to be strictly above
+            // the one before. For example, "5, 10, 10" and "0, 5" both give null.
             if (!double.TryParse(part, NumberStyles.Float, CultureInfo.InvariantCulture, out var number) || number <= 0)
                 return null;
             if (listed.Count > 0 && number <= listed[^1]) return null;
