@@ -208,7 +208,7 @@ public sealed class TrackHistory : IDisposable
         // rules, and directories to look inside. Our block comes first and the
         // user's own lines after it: the last line matching a path decides, so
         // theirs win over ours.
-        List<string> fence = ["# >>> unigpx - the track files are versioned; everything else in this folder is",
+        List<string> fence = [BlockStart + " - the track files are versioned; everything else in this folder is",
             "# yours and left alone, map exports and databases especially. Kept up to date by the",
             "# app: put your own lines below the block, where they win over it."];
         fence.AddRange(["*", "!*/"]);
